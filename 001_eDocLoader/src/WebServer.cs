@@ -54,9 +54,8 @@ namespace eDocLoader
             _listener = new HttpListener();
             _listener.Prefixes.Add(uriPrefix);
             string imgPath = Assembly.GetExecutingAssembly().CodeBase;
-            imgPath = imgPath.Substring(8).Replace("/", "\\");
-            imgPath = imgPath.Substring(0, imgPath.LastIndexOf("\\"));
-            imagePath = imgPath + "\\etalon.png";
+            imgPath = Path.GetDirectoryName(new Uri(imgPath).LocalPath);
+            imagePath = Path.Combine(imgPath, "etalon.png");
         }
 
         public bool Start()
@@ -105,7 +104,7 @@ namespace eDocLoader
             string origin = "undefined";
             try
             {
-                origin = context.Request.Headers["Origin"];
+                origin = context.Request.Headers["Origin"] ?? origin;
             }
             catch { }
             byte[] buffer = Encoding.UTF8.GetBytes(responseText);
@@ -125,8 +124,7 @@ namespace eDocLoader
             try
             {
                 string pathToExe = Assembly.GetExecutingAssembly().CodeBase;
-                pathToExe = pathToExe.Substring(8).Replace("/", "\\");
-                pathToExe = Path.Combine(pathToExe.Substring(0, pathToExe.LastIndexOf("\\")), "Temporary", "pdf", "external.pdf");
+                pathToExe = Path.Combine(Path.GetDirectoryName(new Uri(pathToExe).LocalPath), "Temporary", "pdf", "external.pdf");
                 byte[] buffer;
                 if (!File.Exists(pathToExe))
                 {
@@ -322,7 +320,7 @@ namespace eDocLoader
                 {
                     using (var ms = new MemoryStream())
                     {
-                        var newSize = new Size(width, height);
+                        var newSize = width == 0 ? image.Size : new Size(width, height);
                         using (var newImage = new Bitmap(image, newSize))
                         {
                             newImage.Save(ms, System.Drawing.Imaging.ImageFormat.Png);

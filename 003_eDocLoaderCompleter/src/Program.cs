@@ -26,11 +26,11 @@ namespace eDocLoaderCompleter
             {
                 string strDIR = Assembly.GetExecutingAssembly().CodeBase;
 
-                //eDocLoaderCompleter.exe path
-                strDIR = strDIR.Substring(8).Replace("/", @"\");
+                //eDocLoaderCompleter.exe folder
+                strDIR = Path.GetDirectoryName(new Uri(strDIR).LocalPath);
 
                 //eDocLoader.exe path
-                string strPathEdocLoader = strDIR.Substring(0, strDIR.LastIndexOf(@"\")) + @"\eDocLoader.exe";
+                string strPathEdocLoader = Path.Combine(strDIR, "eDocLoader.exe");
                 Process.Start(strPathEdocLoader);
 
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Specialized;
+using System.Configuration;
 using System.Linq;
 
 namespace eDocLoader
@@ -12,6 +13,7 @@ namespace eDocLoader
         {
             string uriPrefix = args.Length > 0 ? args[0] : "http://localhost:8080/";
             WebServer server = new WebServer(uriPrefix);
+            server.AllowedOrigins.AddRange((ConfigurationManager.AppSettings["AllowedOrigins"] ?? "").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries));
             server.OnWebLogEvent += Console.WriteLine;
             server.OnWebScanEvent += delegate(NameValueCollection QueryString)
             {

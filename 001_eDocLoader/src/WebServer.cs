@@ -46,6 +46,8 @@ namespace eDocLoader
         public event WebServerLogEvent OnWebLogEvent;
         private string imagePath = "";
         public ScanStateObject ScanState = new ScanStateObject();
+        //Origins of the pages that may read the replies:
+        public List<string> AllowedOrigins = new List<string>();
 
         public WebServer(string uriPrefix)
         {
@@ -87,9 +89,15 @@ namespace eDocLoader
             {
                 HttpListenerContext context = _listener.EndGetContext(result);
                 SendResponse(context);
-                _listener.BeginGetContext(ListenerCallback, _listener);
             }
             catch 
+            {
+            }
+            try
+            {
+                _listener.BeginGetContext(ListenerCallback, _listener);
+            }
+            catch
             {
             }
         }
@@ -99,12 +107,18 @@ namespace eDocLoader
             if (OnWebLogEvent != null) OnWebLogEvent.BeginInvoke(info, null, null);
         }
 
+        string AllowedOrigin(HttpListenerContext context)
+        {
+            string origin = context.Request.Headers["Origin"];
+            return AllowedOrigins.Contains(origin) ? origin : "undefined";
+        }
+
         void SendXmlHttpResponse(HttpListenerContext context, string responseText)
         {
             string origin = "undefined";
             try
             {
-                origin = context.Request.Headers["Origin"] ?? origin;
+                origin = AllowedOrigin(context);
             }
             catch { }
             byte[] buffer = Encoding.UTF8.GetBytes(responseText);
@@ -131,7 +145,7 @@ namespace eDocLoader
                     WriteToLog("SendExternalFileResponse. Error. File not found: " + pathToExe);
                     buffer = Encoding.ASCII.GetBytes("000");
                     context.Response.Headers.Clear();
-                    context.Response.AppendHeader("Access-Control-Allow-Origin", "*");
+                    context.Response.AppendHeader("Access-Control-Allow-Origin", AllowedOrigin(context));
                     context.Response.ContentType = "application/octet-stream";
                     context.Response.ContentLength64 = buffer.Length;
                     using (Stream outs = context.Response.OutputStream)
@@ -144,7 +158,7 @@ namespace eDocLoader
                 }
                 buffer = File.ReadAllBytes(pathToExe);
                 context.Response.Headers.Clear();
-                context.Response.AppendHeader("Access-Control-Allow-Origin", "*");
+                context.Response.AppendHeader("Access-Control-Allow-Origin", AllowedOrigin(context));
                 context.Response.ContentType = "application/octet-stream";
                 context.Response.ContentLength64 = buffer.Length;
                 using (Stream outs = context.Response.OutputStream)
@@ -163,6 +177,8 @@ namespace eDocLoader
             catch (Exception e)
             {
                 WriteToLog("SendExternalFileResponse. Global Error: " + e.Message);
+                context.Response.StatusCode = 500;
+                context.Response.Close();
             }
         }
 
@@ -339,6 +355,9 @@ namespace eDocLoader
             catch (Exception e)
             {
                 Console.WriteLine("Request error: " + e.ToString());
+                HttpListenerResponse response = ((HttpListenerContext)listenerContext).Response;
+                response.StatusCode = 500;
+                response.Close();
 
             }
         }

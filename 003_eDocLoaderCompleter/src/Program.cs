@@ -48,10 +48,11 @@ namespace eDocLoaderCompleter
         /// </summary>
         private static void RunPowerShell(string scriptText, List<string> lstResult)
         {
+            Runspace runspace = null;
             try
             {
                 // create Powershell runspace
-                Runspace runspace = RunspaceFactory.CreateRunspace();
+                runspace = RunspaceFactory.CreateRunspace();
 
                 // open it
                 runspace.Open();
@@ -93,6 +94,11 @@ namespace eDocLoaderCompleter
                 // Failures are returned as an output line rather than thrown, so callers see them
                 // as ordinary results.
                 lstResult.Add("ERROR: " + ex.Message);
+            }
+            finally
+            {
+                if (runspace != null)
+                    runspace.Dispose();
             }
         }
 

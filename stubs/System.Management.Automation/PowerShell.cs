@@ -33,7 +33,7 @@ namespace System.Management.Automation.Runspaces
         }
     }
 
-    public class Runspace
+    public class Runspace : IDisposable
     {
         public void Open()
         {
@@ -45,6 +45,10 @@ namespace System.Management.Automation.Runspaces
         }
 
         public void Close()
+        {
+        }
+
+        public void Dispose()
         {
         }
     }

@@ -23,6 +23,17 @@ namespace eDoc.Tests
                 return client.DownloadData(url);
         }
 
+        // The Access-Control-Allow-Origin that a page of the origin is answered with.
+        static string AllowedOrigin(string url, string origin)
+        {
+            using (WebClient client = new WebClient { Proxy = null })
+            {
+                client.Headers.Add("Origin", origin);
+                client.DownloadData(url);
+                return client.ResponseHeaders["Access-Control-Allow-Origin"];
+            }
+        }
+
         static Size ImageSize(string url)
         {
             using (Image image = Image.FromStream(new MemoryStream(GetData(url))))
@@ -38,6 +49,9 @@ namespace eDoc.Tests
             server.OnWebScanEvent += scans.Add;
             Assert.True(server.Start());
             Assert.Equal("completed=false;progress=false", Get(prefix + "xprogress"));
+            server.AllowedOrigins.Add("http://crm.example");
+            Assert.Equal("http://crm.example", AllowedOrigin(prefix + "xprogress", "http://crm.example"));
+            Assert.Equal("undefined", AllowedOrigin(prefix + "xprogress", "http://other.example"));
             Assert.Equal("OK", Get(prefix + "xscan?doc=invoice"));
             NameValueCollection query;
             Assert.True(scans.TryTake(out query, 5000));
@@ -89,6 +103,8 @@ namespace eDoc.Tests
             Assert.Equal(pdf, GetData(prefix + "zfile"));
             Assert.False(File.Exists(Path.Combine(folder, "external.pdf")));
             Assert.Equal("000", Get(prefix + "zfile"));
+            File.WriteAllBytes(Path.Combine(folder, "external.pdf"), pdf);
+            Assert.Equal("undefined", AllowedOrigin(prefix + "zfile", "http://other.example"));
             server.Stop();
         }
 
@@ -129,10 +145,15 @@ namespace eDoc.Tests
             const string prefix = "http://localhost:18605/";
             WebServer server = new WebServer(prefix);
             BlockingCollection<string> requests = new BlockingCollection<string>();
+            Assert.True(server.Start());
+            // A request that fails, here for want of a handler, ends its connection instead of leaving the page waiting.
+            WebRequest failing = WebRequest.Create(prefix + "mail?id=1");
+            failing.Proxy = null;
+            failing.Timeout = 5000;
+            Assert.Equal(WebExceptionStatus.ProtocolError, Assert.Throws<WebException>(() => failing.GetResponse()).Status);
             server.OnWebMailEvent += q => requests.Add("mail " + q["id"]);
             server.OnOCREvent += q => requests.Add("ocr " + q["id"]);
             server.OnQuickLaunchEvent += q => requests.Add("quicklaunch " + q["id"]);
-            Assert.True(server.Start());
             foreach (string request in new[] { "mail", "ocr", "quicklaunch" })
             {
                 Assert.NotEqual(Size.Empty, ImageSize(prefix + request + "?id=3"));

@@ -137,12 +137,12 @@ namespace eDocLoader
         {
             try
             {
-                string pathToExe = Assembly.GetExecutingAssembly().CodeBase;
-                pathToExe = Path.Combine(Path.GetDirectoryName(new Uri(pathToExe).LocalPath), "Temporary", "pdf", "external.pdf");
+                string pathToPdf = Assembly.GetExecutingAssembly().CodeBase;
+                pathToPdf = Path.Combine(Path.GetDirectoryName(new Uri(pathToPdf).LocalPath), "Temporary", "pdf", "external.pdf");
                 byte[] buffer;
-                if (!File.Exists(pathToExe))
+                if (!File.Exists(pathToPdf))
                 {
-                    WriteToLog("SendExternalFileResponse. Error. File not found: " + pathToExe);
+                    WriteToLog("SendExternalFileResponse. Error. File not found: " + pathToPdf);
                     buffer = Encoding.ASCII.GetBytes("000");
                     context.Response.Headers.Clear();
                     context.Response.AppendHeader("Access-Control-Allow-Origin", AllowedOrigin(context));
@@ -156,7 +156,7 @@ namespace eDocLoader
                     return;
 
                 }
-                buffer = File.ReadAllBytes(pathToExe);
+                buffer = File.ReadAllBytes(pathToPdf);
                 context.Response.Headers.Clear();
                 context.Response.AppendHeader("Access-Control-Allow-Origin", AllowedOrigin(context));
                 context.Response.ContentType = "application/octet-stream";
@@ -167,7 +167,7 @@ namespace eDocLoader
                 }
                 try
                 {
-                    File.Delete(pathToExe);
+                    File.Delete(pathToPdf);
                 }
                 catch (Exception e)
                 {
@@ -252,20 +252,20 @@ namespace eDocLoader
             {
                 HttpListenerContext context = (HttpListenerContext)listenerContext;
                 
-                string responceCode = Path.GetFileNameWithoutExtension(context.Request.Url.LocalPath.Substring(1)).ToLower();
-                if (responceCode.StartsWith("x"))
+                string requestCode = Path.GetFileNameWithoutExtension(context.Request.Url.LocalPath.Substring(1)).ToLower();
+                if (requestCode.StartsWith("x"))
                 {
-                    ServeXmlHttp(context,responceCode);
+                    ServeXmlHttp(context,requestCode);
                     return;
                 }
-                if (responceCode.StartsWith("z"))
+                if (requestCode.StartsWith("z"))
                 {
                     SendExternalFileResponse(context);
                     return;
                 }
 
 
-                switch (responceCode)
+                switch (requestCode)
                 {
                     case "scan":
                         width = 5;

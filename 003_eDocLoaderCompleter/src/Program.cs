@@ -118,13 +118,13 @@ namespace eDocLoaderCompleter
                 bool bEncontrouChave = false;
                 int n = 0;
 
-                foreach (string pStrTMP in lstResult)
+                foreach (string pStrLine in lstResult)
                 {
-                    string pStrTMPT = pStrTMP.ToLower();
+                    string pStrLineLower = pStrLine.ToLower();
 
                     // Both words must sit on one line, as in the "Name : ..." field of the
                     // formatted package listing.
-                    if (pStrTMPT.Contains("name") && pStrTMPT.Contains("microsoft.microsoftedge"))
+                    if (pStrLineLower.Contains("name") && pStrLineLower.Contains("microsoft.microsoftedge"))
                     {
                         bEncontrouChave = true;
                         break;
@@ -143,22 +143,22 @@ namespace eDocLoaderCompleter
                 // without reading the next package's family name.
                 for(int n1 = n; n1 < lstResult.Count; n1++)
                 {
-                    string pStrTMP11 = lstResult[n1];
+                    string pStrLine = lstResult[n1];
 
-                    if(!String.IsNullOrEmpty(pStrTMP11))
+                    if(!String.IsNullOrEmpty(pStrLine))
                     {
-                        pStrTMP11 = pStrTMP11.ToLower();
+                        pStrLine = pStrLine.ToLower();
 
-                        if (pStrTMP11.Contains("packagefamilyname"))
+                        if (pStrLine.Contains("packagefamilyname"))
                         {
-                            int nPos = pStrTMP11.IndexOf(":");
+                            int nPos = pStrLine.IndexOf(":");
 
                             if (nPos < 0)
                             { 
                                 return;
                             }
 
-                            strPackageFamilyName = pStrTMP11.Substring(nPos + 1).Trim();
+                            strPackageFamilyName = pStrLine.Substring(nPos + 1).Trim();
                             break;
                         }
                     }

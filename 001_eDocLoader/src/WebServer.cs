@@ -233,8 +233,7 @@ namespace eDocLoader
                     }
 
                    
-                    string r = String.Join(";", response.Select(x => x.Key + "=" + x.Value));
-                    SendXmlHttpResponse(context, r);
+                    SendXmlHttpResponse(context, String.Join(";", response.Select(x => x.Key + "=" + x.Value)));
                     break;
 
                 default:
@@ -244,14 +243,12 @@ namespace eDocLoader
             }
         }
 
-        void SendResponse(object listenerContext)
+        void SendResponse(HttpListenerContext context)
         {
             int width = 0;
             int height = 0;
             try
             {
-                HttpListenerContext context = (HttpListenerContext)listenerContext;
-                
                 string requestCode = Path.GetFileNameWithoutExtension(context.Request.Url.LocalPath.Substring(1)).ToLower();
                 if (requestCode.StartsWith("x"))
                 {
@@ -355,9 +352,8 @@ namespace eDocLoader
             catch (Exception e)
             {
                 Console.WriteLine("Request error: " + e.ToString());
-                HttpListenerResponse response = ((HttpListenerContext)listenerContext).Response;
-                response.StatusCode = 500;
-                response.Close();
+                context.Response.StatusCode = 500;
+                context.Response.Close();
 
             }
         }
